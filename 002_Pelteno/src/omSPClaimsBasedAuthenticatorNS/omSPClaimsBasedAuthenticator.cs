@@ -268,9 +268,9 @@ namespace omSPClaimsBasedAuthenticatorNS
             string strWebUrl;
             string strFileUrl;
 
-            // The trailing slash makes the address point at the web folder itself. The credentials
-            // count as valid when that request returns a body.
-            bool retValue = myAuth.UrlToWebUrl(omWeb.ServerRelativeUrl + "/", out strWebUrl, out strFileUrl);
+            // The web's absolute address, with a trailing slash so that it points at the web folder
+            // itself. The credentials count as valid when that request returns a body.
+            bool retValue = myAuth.UrlToWebUrl(omWeb.Url + "/", out strWebUrl, out strFileUrl);
 
             return retValue;
         }

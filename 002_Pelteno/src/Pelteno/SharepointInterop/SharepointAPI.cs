@@ -215,7 +215,7 @@ namespace Pelteno.SharepointInterop
             // An existing context is kept. A second Initialize changes m_sServerUrl but not the
             // URL of the context already held.
             InitializeContext(spURL);
-            m_clientContext.AuthenticationMode = authType;
+            m_clientContext.AuthenticationMode = (ClientAuthenticationMode)authType;
             if (authType == SPAuthenticationType.Default)
             {
                 //we aren't really filtering down for anonymous but keep for forward development
@@ -478,6 +478,10 @@ namespace Pelteno.SharepointInterop
                 {
                     parentFolder = parentFolder.Folders.Add(arDirs[i]); //returns a reference to the new folder
                     bCreatedFolders = true;
+                }
+                else
+                {
+                    parentFolder = m_clientContext.Web.GetFolderByServerRelativeUrl(strRelativeFolderPath);
                 }
             }
             // The ExecuteQuery inside each DoesFolderExist call also sends any Folders.Add still
@@ -764,7 +768,7 @@ namespace Pelteno.SharepointInterop
                 SendHttpRequestGetResponse(ref request);
                 bExists = true;
             }
-            catch (System.IO.FileNotFoundException)
+            catch (WebException e) when ((e.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.NotFound)
             {
                 bExists = false;
             }
@@ -816,7 +820,7 @@ namespace Pelteno.SharepointInterop
                 m_clientContext.Load(file);
                 m_clientContext.ExecuteQuery();
 
-                state = file.CheckOutType;
+                state = (SPCheckoutStatus)file.CheckOutType;
                 strCheckedOutUser = "";
                 // The checking-out user is loaded only when the file is checked out, which costs a
                 // second round trip. Otherwise the user stays "".
@@ -894,7 +898,9 @@ namespace Pelteno.SharepointInterop
                 CheckClientContextIsValid();
 
                 File file = m_clientContext.Web.GetFileByServerRelativeUrl(strRealtiveUrl);
-                file.CheckIn(strComment, checkinType);
+                // SPCheckinType numbers differ from CheckinType's, so the type is mapped by name.
+                file.CheckIn(strComment, checkinType == SPCheckinType.SPMajorCheckin ? CheckinType.MajorCheckIn
+                    : checkinType == SPCheckinType.SPMinorCheckin ? CheckinType.MinorCheckIn : CheckinType.OverwriteCheckIn);
                 m_clientContext.Load(file);
                 m_clientContext.ExecuteQuery();
             }
