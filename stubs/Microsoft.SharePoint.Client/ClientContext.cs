@@ -141,7 +141,7 @@ namespace Microsoft.SharePoint.Client
         /// Queues the load of the libraries that the query starts from; the query yields the
         /// matching ones once ExecuteQuery has run
         /// </summary>
-        public IEnumerable<T> LoadQuery<T>(IQueryable<T> clientObjects) where T : ClientObject
+        public IEnumerable<T> LoadQuery<T>(IQueryable<T> clientObjects)
         {
             Expression source = clientObjects.Expression;
             while (source is MethodCallExpression)

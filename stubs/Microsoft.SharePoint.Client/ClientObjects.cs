@@ -110,27 +110,17 @@ namespace Microsoft.SharePoint.Client
         }
     }
 
-    public class List : ClientObject
+    public class List
     {
         internal List(ClientContext context, string strTitle)
-            : base(context, "/" + strTitle)
         {
             Title = strTitle;
-            RootFolder = new Folder(context, m_strPath);
+            RootFolder = new Folder(context, "/" + strTitle);
         }
 
         public string Title { get; private set; }
 
         public Folder RootFolder { get; private set; }
-
-        internal override string[] LoadCommand
-        {
-            get { return RootFolder.LoadCommand; }
-        }
-
-        internal override void Fill(string[] arValues)
-        {
-        }
     }
 
     public class Folder : ClientObject
@@ -143,16 +133,16 @@ namespace Microsoft.SharePoint.Client
 
         public FolderCollection Folders { get; private set; }
 
-        public string ServerRelativeUrl { get; private set; }
-
         internal override string[] LoadCommand
         {
             get { return new[] { "folder", m_strPath }; }
         }
 
+        /// <summary>
+        /// The load only checks that the folder exists
+        /// </summary>
         internal override void Fill(string[] arValues)
         {
-            ServerRelativeUrl = arValues[0];
         }
     }
 

@@ -268,8 +268,8 @@ namespace omSPClaimsBasedAuthenticatorNS
             string strWebUrl;
             string strFileUrl;
 
-            // The web's absolute address, with a trailing slash so that it points at the web folder
-            // itself. The credentials count as valid when that request returns a body.
+            // The trailing slash makes the address point at the web folder itself. The credentials
+            // count as valid when that request returns a body.
             bool retValue = myAuth.UrlToWebUrl(omWeb.Url + "/", out strWebUrl, out strFileUrl);
 
             return retValue;
