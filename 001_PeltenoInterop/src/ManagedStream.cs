@@ -105,11 +105,12 @@ namespace Pelteno.Interop
         {
             if (m_piStream != null)
             {
-                // Flush runs first because it needs m_piStream, and it commits pending transacted
-                // writes before the interface is released. If Flush throws, the field stays set
-                // and the stream still counts as open.
-                Flush();
+                // Finalization is suppressed first, so a Flush that throws is not tried again on
+                // the finalizer thread. Flush runs before the release because it needs
+                // m_piStream, and it commits pending transacted writes. If Flush throws, the field
+                // stays set and the stream still counts as open.
                 GC.SuppressFinalize(this);
+                Flush();
 
                 // The IStream can be a managed object, such as a NativeStream passed in directly.
                 // ReleaseComObject accepts only COM objects, so it is called only for those.
@@ -310,9 +311,9 @@ namespace Pelteno.Interop
         {
             get
             {
-                // STGM_READ is zero, so it cannot be tested as a bit. It is matched by equality
-                // with the whole mode instead.
-                return Mode == STGM_READ
+                // STGM_READ is zero, so it cannot be tested as a bit. It is matched when neither
+                // access bit is set, whatever other flags the mode holds.
+                return (Mode & (STGM_WRITE | STGM_READWRITE)) == STGM_READ
                     || (Mode & STGM_READWRITE) == STGM_READWRITE;
             }
         }

@@ -29,6 +29,11 @@ namespace Pelteno.Interop
         private const int STGM_READWRITE = 2;
 
         /// <summary>
+        /// STGM_READ
+        /// </summary>
+        private const int STGM_READ = 0;
+
+        /// <summary>
         /// LOCK_EXCLUSIVE
         /// </summary>
         private const int LOCK_EXCLUSIVE = 2;
@@ -275,18 +280,25 @@ namespace Pelteno.Interop
             // pstm is a COM object.
             using (ManagedStream managedStream = new ManagedStream(pstm))
             {
-                // Copies from the current position of this stream to its end.
-                m_stream.CopyTo(managedStream);
+                // Copies at most cb bytes from the current position of this stream.
+                byte[] arBuffer = new byte[81920];
+                long nCopied = 0;
+                int nRead;
+                while (nCopied < cb && (nRead = m_stream.Read(arBuffer, 0, (int)Math.Min(arBuffer.Length, cb - nCopied))) > 0)
+                {
+                    managedStream.Write(arBuffer, 0, nRead);
+                    nCopied += nRead;
+                }
 
                 if (pcbRead != IntPtr.Zero)
                 {
-                    // Both counts report the destination length read through Stat after the copy.
-                    Marshal.WriteInt64(pcbRead, managedStream.Length);
+                    // Both counts report the bytes copied, as every byte read is written.
+                    Marshal.WriteInt64(pcbRead, nCopied);
                 }
 
                 if (pcbWritten != IntPtr.Zero)
                 {
-                    Marshal.WriteInt64(pcbWritten, managedStream.Length);
+                    Marshal.WriteInt64(pcbWritten, nCopied);
                 }
             }
         }
@@ -345,8 +357,9 @@ namespace Pelteno.Interop
             pstatstg.type = STGTY_STREAM;
             // Length needs a seekable stream, so Stat fails on a stream that cannot seek.
             pstatstg.cbSize = m_stream.Length;
-            pstatstg.grfMode = STGM_READWRITE;
-            pstatstg.grfLocksSupported = LOCK_EXCLUSIVE;
+            pstatstg.grfMode = m_stream.CanWrite ? STGM_READWRITE : STGM_READ;
+            // No lock type is supported, as LockRegion always fails.
+            pstatstg.grfLocksSupported = 0;
         }
 
         /// <summary>

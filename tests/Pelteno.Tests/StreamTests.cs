@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using Pelteno.Interop;
@@ -61,13 +62,20 @@ namespace Pelteno.Tests
             Assert.Equal(3, stat.cbSize);
 
             MemoryStream copy = new MemoryStream();
+            NativeStream destination = new NativeStream(copy);
             long nRead = 0;
             long nWritten = 0;
             stream.Seek(0, 0, IntPtr.Zero);
-            stream.CopyTo(new NativeStream(copy), 3, new IntPtr(&nRead), new IntPtr(&nWritten));
+            stream.CopyTo(destination, 3, new IntPtr(&nRead), new IntPtr(&nWritten));
             Assert.Equal(new byte[] { 1, 2, 3 }, copy.ToArray());
             Assert.Equal(3, nRead);
             Assert.Equal(3, nWritten);
+            // Only cb bytes are copied, and the counts tell those, not the destination's length.
+            stream.Seek(0, 0, IntPtr.Zero);
+            stream.CopyTo(destination, 2, new IntPtr(&nRead), new IntPtr(&nWritten));
+            Assert.Equal(new byte[] { 1, 2, 3, 1, 2 }, copy.ToArray());
+            Assert.Equal(2, nRead);
+            Assert.Equal(2, nWritten);
             stream.Commit(0);
 
             Assert.Throws<NotImplementedException>(() => stream.Revert());
@@ -78,6 +86,52 @@ namespace Pelteno.Tests
 
             stream.Close();
             Assert.Throws<ObjectDisposedException>(() => stream.Read(arBuffer, 1, IntPtr.Zero));
+        }
+
+        /// <summary>
+        /// A NativeStream that reports the transacted flag, and whose first Commit fails
+        /// </summary>
+        private class TransactedStream : NativeStream, IStream
+        {
+            public int m_nCommits;
+
+            public TransactedStream(Stream stream)
+                : base(stream)
+            {
+            }
+
+            void IStream.Stat(out System.Runtime.InteropServices.ComTypes.STATSTG pstatstg, int grfStatFlag)
+            {
+                Stat(out pstatstg, grfStatFlag);
+                pstatstg.grfMode |= 0x10000;
+            }
+
+            void IStream.Commit(int grfCommitFlags)
+            {
+                if (++m_nCommits == 1)
+                {
+                    throw new IOException("Commit failed");
+                }
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static void Close(IStream piStream)
+        {
+            new ManagedStream(piStream).Close();
+        }
+
+        [Fact]
+        public void ManagedStream_OverATransactedStream_ReadsAndCommitsOnClose()
+        {
+            Assert.True(new ManagedStream(new TransactedStream(new MemoryStream(new byte[3], false))).CanRead);
+
+            // A Close whose commit fails is not tried again by the finalizer.
+            TransactedStream stream = new TransactedStream(new MemoryStream());
+            Assert.Throws<IOException>(() => Close(stream));
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.Equal(1, stream.m_nCommits);
         }
 
         [Fact]
