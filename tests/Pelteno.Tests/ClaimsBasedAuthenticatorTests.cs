@@ -7,6 +7,7 @@ using System.Text;
 using CryptoNamespace;
 using Microsoft.SharePoint.Client;
 using omSPClaimsBasedAuthenticatorNS;
+using Pelteno.SharepointInterop;
 using Xunit;
 
 namespace Pelteno.Tests
@@ -112,8 +113,12 @@ namespace Pelteno.Tests
         {
             using (Site site = new Site())
             {
+                SharepointAPI api = site.Connect();
+                Site.Put(api, "/Lib/x.pdf", new byte[1]);
+                api.SetMetaDataOnFile("/Lib/x.pdf", new[] { new ColumnInfo { m_ColumnName = "Client", m_ColumnValue = "Acme" } });
                 omSPClaimsBasedAuthenticator auth = new omSPClaimsBasedAuthenticator("alice", Site.PASSWORD, "CORP");
-                Assert.True(auth.NeedsMetaData(site.Url, "", "Lib", "x.pdf"));
+                Assert.True(auth.NeedsMetaData(site.Url, "", "Lib", "y.pdf"));
+                Assert.False(auth.NeedsMetaData(site.Url, "", "Shared Documents", "x.pdf"));
                 Assert.False(auth.NeedsMetaData(site.Url, "", "Missing", "x.pdf"));
             }
         }

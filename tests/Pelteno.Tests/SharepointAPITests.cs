@@ -222,6 +222,11 @@ namespace Pelteno.Tests
                 api.TestWebFormExistance(site.Url + "Lib/x.pdf", out strResponse);
                 Assert.Throws<WebException>(() => api.TestWebFormExistance(site.Url + "Missing/x.pdf", out strResponse));
             }
+            using (Site site = new Site(false, "16.0.0.0", "/sites/team"))
+            {
+                string strResponse;
+                site.Connect().TestWebFormExistance(site.Url + "Lib/x.pdf", out strResponse);
+            }
         }
 
         [Fact]

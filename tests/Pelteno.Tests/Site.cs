@@ -12,8 +12,8 @@ using SharePointStandIn;
 namespace Pelteno.Tests
 {
     /// <summary>
-    /// The stand-in site on a free port of 127.0.0.1, over a new folder that holds the libraries
-    /// Lib and Shared Documents, with one user
+    /// The stand-in site on a free port of 127.0.0.1, its web at strWebPath, over a new folder that
+    /// holds the libraries Lib and Shared Documents, with one user
     /// </summary>
     public sealed class Site : IDisposable
     {
@@ -22,12 +22,12 @@ namespace Pelteno.Tests
 
         private readonly SharePointServer m_server;
 
-        public Site(bool bAnonymous = false, string strVersion = "16.0.0.0")
+        public Site(bool bAnonymous = false, string strVersion = "16.0.0.0", string strWebPath = "")
         {
             Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Folder, "Lib"));
             Directory.CreateDirectory(Path.Combine(Folder, "Shared Documents"));
-            Url = "http://127.0.0.1:" + FreePort() + "/";
+            Url = "http://127.0.0.1:" + FreePort() + strWebPath + "/";
             m_server = new SharePointServer(Url, Folder, new[] { USER + ":" + PASSWORD }, bAnonymous);
             m_server.Version = strVersion;
             m_server.Start();

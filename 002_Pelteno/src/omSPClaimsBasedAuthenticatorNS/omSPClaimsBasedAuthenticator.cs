@@ -57,7 +57,7 @@ namespace omSPClaimsBasedAuthenticatorNS
 
             string strPostVars = string.Format("method=url+to+web+url&url={0}&flags=0", myUri.AbsolutePath);
 
-            string returnValue = SendRequest(myUri.GetLeftPart(UriPartial.Authority) + "/_vti_bin/SiteData.asmx/GetList&strListName={18B91143-373E-4E73-9594-0A4818250707}", strPostVars, "POST");
+            string returnValue = SendRequest(myUri.GetLeftPart(UriPartial.Authority) + "/_vti_bin/shtml.dll/_vti_rpc", strPostVars, "POST");
             if (returnValue != null)
             {
                 strWebUrl = GetReturnValue(ref returnValue, "webUrl");
@@ -124,11 +124,12 @@ namespace omSPClaimsBasedAuthenticatorNS
             location += "/";
             location += strFilename;
 
-            string strPostVars = string.Format("location={0}&dialogview=SaveForm", location);
+            string strPostVars = string.Format("location={0}&dialogview=SaveForm", HttpUtility.UrlEncode(location));
 
-            // Returns true whenever any response body comes back; the body itself is not examined.
+            // The server renders the property form only for a library with custom columns, so
+            // metadata is needed when a response with a body comes back.
             string strRequest = SendRequest(returnValue + "/_vti_bin/owssvr.dll", strPostVars, "POST");
-            if (strRequest != null)
+            if (!string.IsNullOrEmpty(strRequest))
             {
                 bRetValue = true;
             }
@@ -159,54 +160,51 @@ namespace omSPClaimsBasedAuthenticatorNS
 
                 if (m_strPassword != string.Empty && m_strPassword != null)
                 {
+                    string strPassword = m_strPassword;
                     try
                     {
-                        // The decrypted text replaces the stored field. If decryption throws, the
-                        // error is logged and the stored value is sent unchanged as the password.
-                        m_strPassword = Crypto.DecryptStringAES(m_strPassword, "<crypto-secret>");
+                        // The stored field stays as it is for later requests. If decryption throws,
+                        // the error is logged and the stored value is sent unchanged as the password.
+                        strPassword = Crypto.DecryptStringAES(m_strPassword, "<crypto-secret>");
                     }
                     catch (Exception ex1)
                     {
                         SystemLogger.WriteToSystemAppLog(ex1);
                     }
 
-                    _webReq.Credentials = new NetworkCredential(m_strUserName, m_strPassword, m_strDomain);
+                    _webReq.Credentials = new NetworkCredential(m_strUserName, strPassword, m_strDomain);
                 }
 
-                Stream outputStream = _webReq.GetRequestStream();
-
-                // Writes the body in 4KB chunks.
-
-                int offset = 0;
-
-                // Writes the body in pieces of at most 4096 bytes. For example, 10000 bytes go out
-                // as 4096, 4096 and then 1808, and the break ends the loop after that last partial
-                // piece.
-                while (postLength > 0)
+                using (Stream outputStream = _webReq.GetRequestStream())
                 {
-                    if (postLength > 4096)
+                    // Writes the body in 4KB chunks.
+
+                    int offset = 0;
+
+                    // Writes the body in pieces of at most 4096 bytes. For example, 10000 bytes go
+                    // out as 4096, 4096 and then 1808, and the break ends the loop after that last
+                    // partial piece.
+                    while (postLength > 0)
                     {
-                        outputStream.Write(postBody, offset, 4096);
-                        postLength -= 4096;
-                        offset += 4096;
-                    }
-                    else
-                    {
-                        outputStream.Write(postBody, offset, Convert.ToInt32(postLength));
-                        break;
+                        if (postLength > 4096)
+                        {
+                            outputStream.Write(postBody, offset, 4096);
+                            postLength -= 4096;
+                            offset += 4096;
+                        }
+                        else
+                        {
+                            outputStream.Write(postBody, offset, Convert.ToInt32(postLength));
+                            break;
+                        }
                     }
                 }
 
-                outputStream.Close();
-
-                System.Net.HttpWebResponse myResp = (System.Net.HttpWebResponse)_webReq.GetResponse();
-
-                System.IO.StreamReader sr = new System.IO.StreamReader(myResp.GetResponseStream(), System.Text.Encoding.UTF8);
-
-                returnValue = sr.ReadToEnd();
-
-                myResp.Close();
-                sr.Close();
+                using (System.Net.HttpWebResponse myResp = (System.Net.HttpWebResponse)_webReq.GetResponse())
+                using (System.IO.StreamReader sr = new System.IO.StreamReader(myResp.GetResponseStream(), System.Text.Encoding.UTF8))
+                {
+                    returnValue = sr.ReadToEnd();
+                }
 
             }
             catch (Exception ex2)

@@ -57,7 +57,7 @@ namespace Pelteno.SharepointInterop
         /// <summary>
         /// {0} is the site path and {1} is the document path, both from UrlToWebUrl.
         /// </summary>
-        private const string WEB_FORM_EXISTANCE_COMMAND = "{0}_vti_bin/owssvr.dll?location={1}&dialogview=FileOpen";
+        private const string WEB_FORM_EXISTANCE_COMMAND = "{0}/_vti_bin/owssvr.dll?location={1}&dialogview=FileOpen";
 
         public SharepointAPI()
         {
@@ -743,11 +743,11 @@ namespace Pelteno.SharepointInterop
             // This calls the public UrlToWebUrl, so a failure there records its message before
             // TestWebFormExistance records it again.
             UrlToWebUrl(dstUrl, out strProtocol, out strHost, out strSitePath, out strDocPath, out nPort);
-            // The result is appended to m_sServerUrl. For a root web (site path "") the request
-            // goes to m_sServerUrl + "_vti_bin/owssvr.dll?location=..." followed by the document
-            // path.
+            // The server-relative site path follows the scheme and host of m_sServerUrl. For a
+            // root web (site path "") the request goes to "/_vti_bin/owssvr.dll?location=..."
+            // followed by the document path.
             string strRequestURL = string.Format(WEB_FORM_EXISTANCE_COMMAND, strSitePath, strDocPath);
-            strRequestURL = m_sServerUrl + strRequestURL;
+            strRequestURL = new Uri(m_sServerUrl).GetLeftPart(UriPartial.Authority) + strRequestURL;
             ServicePointManager.Expect100Continue = false;
             HttpWebRequest request = GetInitializedWebRequest(strRequestURL, "HEAD");
             request.ContentLength = 0;
@@ -770,6 +770,7 @@ namespace Pelteno.SharepointInterop
             }
             catch (WebException e) when ((e.Response as HttpWebResponse)?.StatusCode == HttpStatusCode.NotFound)
             {
+                e.Response.Close();
                 bExists = false;
             }
             catch (Exception e)
@@ -981,12 +982,11 @@ namespace Pelteno.SharepointInterop
         {
             // GetResponse throws WebException for error status codes. With AllowAutoRedirect
             // false, a redirect is returned here instead of being followed.
-            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-            System.IO.StreamReader reader = new System.IO.StreamReader(response.GetResponseStream());
-            string strResponse = reader.ReadToEnd();
-            response.Close();
-            reader.Close();
-            return strResponse;
+            using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
+            using (System.IO.StreamReader reader = new System.IO.StreamReader(response.GetResponseStream()))
+            {
+                return reader.ReadToEnd();
+            }
         }
 
     }
