@@ -1,5 +1,5 @@
 // Stand-in for the SharePoint client library (Microsoft.SharePoint.Client), which no registry here
-// serves. It holds only the members that 002_Pelteno calls. It talks a plain line format of its own
+// serves. It holds only the members that src/Pelteno calls. It talks a plain line format of its own
 // to the stand-in site in stubs/SharePointServer, not the real library's wire format.
 using System;
 using System.Collections.Generic;

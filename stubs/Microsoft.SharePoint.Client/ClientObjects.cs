@@ -1,5 +1,5 @@
 // Stand-in for the client objects of the SharePoint client library (Microsoft.SharePoint.Client),
-// which no registry here serves: only the members that 002_Pelteno calls. Loaded properties hold
+// which no registry here serves: only the members that src/Pelteno calls. Loaded properties hold
 // their values only after ClientContext.ExecuteQuery.
 using System;
 using System.Collections.Generic;
