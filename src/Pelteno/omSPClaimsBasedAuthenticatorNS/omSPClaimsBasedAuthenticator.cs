@@ -57,11 +57,11 @@ namespace omSPClaimsBasedAuthenticatorNS
 
             string strPostVars = string.Format("method=url+to+web+url&url={0}&flags=0", myUri.AbsolutePath);
 
-            string returnValue = SendRequest(myUri.GetLeftPart(UriPartial.Authority) + "/_vti_bin/shtml.dll/_vti_rpc", strPostVars, "POST");
-            if (returnValue != null)
+            string strResponse = SendRequest(myUri.GetLeftPart(UriPartial.Authority) + "/_vti_bin/shtml.dll/_vti_rpc", strPostVars, "POST");
+            if (strResponse != null)
             {
-                strWebUrl = GetReturnValue(ref returnValue, "webUrl");
-                strFileUrl = GetReturnValue(ref returnValue, "fileUrl");
+                strWebUrl = GetReturnValue(ref strResponse, "webUrl");
+                strFileUrl = GetReturnValue(ref strResponse, "fileUrl");
             }
             else
             {
@@ -74,38 +74,38 @@ namespace omSPClaimsBasedAuthenticatorNS
         public string FormFileSaveString(string strURI, string strSubSite, string strDocLib, string strFilter)
         {
             Uri myUri = new Uri(strURI);
-            string returnValue = myUri.GetLeftPart(UriPartial.Authority);
+            string strUrl = myUri.GetLeftPart(UriPartial.Authority);
 
             // The subsite is appended directly after the scheme and host, so it should begin with
             // "/". A null subsite passes this check and adds nothing to the address.
             if (strSubSite != string.Empty)
             {
-                returnValue += strSubSite;
+                strUrl += strSubSite;
             }
 
-            returnValue += "/_vti_bin/owssvr.dll?";
+            strUrl += "/_vti_bin/owssvr.dll?";
 
-            return string.Format("{0}location={1}&dialogview=FileSave&FileDialogFilterValue={2}", returnValue, strDocLib, strFilter);
+            return string.Format("{0}location={1}&dialogview=FileSave&FileDialogFilterValue={2}", strUrl, strDocLib, strFilter);
         }
 
         public string SaveFormURL(string strURI, string strSubSite, string strDocLib, string strFilename)
         {
             Uri myUri = new Uri(strURI);
-            string returnValue = myUri.GetLeftPart(UriPartial.Authority);
+            string strUrl = myUri.GetLeftPart(UriPartial.Authority);
 
             if (strSubSite != string.Empty)
             {
-                returnValue += strSubSite;
+                strUrl += strSubSite;
             }
 
-            returnValue += "/_vti_bin/owssvr.dll?";
+            strUrl += "/_vti_bin/owssvr.dll?";
 
             // The file name is joined to the library with "/", giving for example "Docs/a.pdf".
             string location = strDocLib;
             location += "/";
             location += strFilename;
 
-            return string.Format("{0}location={1}&dialogview=SaveForm", returnValue, location);
+            return string.Format("{0}location={1}&dialogview=SaveForm", strUrl, location);
         }
 
         public bool NeedsMetaData(string strURI, string strSubSite, string strDocLib, string strFilename)
@@ -113,11 +113,11 @@ namespace omSPClaimsBasedAuthenticatorNS
             bool bRetValue = false;
             Uri myUri = new Uri(strURI);
 
-            string returnValue = myUri.GetLeftPart(UriPartial.Authority);
+            string strUrl = myUri.GetLeftPart(UriPartial.Authority);
 
             if (strSubSite != string.Empty)
             {
-                returnValue += strSubSite;
+                strUrl += strSubSite;
             }
 
             string location = strDocLib;
@@ -128,8 +128,8 @@ namespace omSPClaimsBasedAuthenticatorNS
 
             // The server renders the property form only for a library with custom columns, so
             // metadata is needed when a response with a body comes back.
-            string strRequest = SendRequest(returnValue + "/_vti_bin/owssvr.dll", strPostVars, "POST");
-            if (!string.IsNullOrEmpty(strRequest))
+            string strResponse = SendRequest(strUrl + "/_vti_bin/owssvr.dll", strPostVars, "POST");
+            if (!string.IsNullOrEmpty(strResponse))
             {
                 bRetValue = true;
             }
@@ -177,8 +177,6 @@ namespace omSPClaimsBasedAuthenticatorNS
 
                 using (Stream outputStream = _webReq.GetRequestStream())
                 {
-                    // Writes the body in 4KB chunks.
-
                     int offset = 0;
 
                     // Writes the body in pieces of at most 4096 bytes. For example, 10000 bytes go
@@ -224,10 +222,9 @@ namespace omSPClaimsBasedAuthenticatorNS
         private string SendRequest(string uri, string postBody, string sVerb)
         {
 
-            var asciiEncoding = new System.Text.ASCIIEncoding();
             // The length is counted in characters, and it matches the byte count because ASCII
             // encoding yields exactly one byte per character.
-            return SendRequest(uri, asciiEncoding.GetBytes(postBody), postBody.Length, sVerb);
+            return SendRequest(uri, Encoding.ASCII.GetBytes(postBody), postBody.Length, sVerb);
         }
 
         private string GetReturnValue(ref string response, string key)
@@ -268,28 +265,24 @@ namespace omSPClaimsBasedAuthenticatorNS
 
             // The trailing slash makes the address point at the web folder itself. The credentials
             // count as valid when that request returns a body.
-            bool retValue = myAuth.UrlToWebUrl(omWeb.Url + "/", out strWebUrl, out strFileUrl);
-
-            return retValue;
+            return myAuth.UrlToWebUrl(omWeb.Url + "/", out strWebUrl, out strFileUrl);
         }
         public ClientContext GetClientContext(string sUserName, string sPassword, String sSPSiteUrl,
               ref CookieContainer sCookieContainer, ref string sFedAuthCookie, ref string srtFACookie)
         {
-            var sPass = sPassword;
-            var sOnlineSiteUrl = sSPSiteUrl;
             string strAuthCookie;
-            Uri onlineSiteUri = new Uri(sOnlineSiteUrl);
+            Uri onlineSiteUri = new Uri(sSPSiteUrl);
 
             try
             {
-                ctx = new ClientContext(sOnlineSiteUrl);
+                ctx = new ClientContext(sSPSiteUrl);
                 SecureString passWord = new SecureString();
                 // SharePointOnlineCredentials takes only a SecureString, so the plain password is
                 // copied into one character by character.
-                foreach (char c in sPass.ToCharArray())
+                foreach (char c in sPassword.ToCharArray())
                 {
                     passWord.AppendChar(c);
-                };
+                }
                 SharePointOnlineCredentials credentials = new SharePointOnlineCredentials(sUserName, passWord);
                 ctx.Credentials = credentials;
                 // The cookie is fetched before the query runs. If either step throws, the method
