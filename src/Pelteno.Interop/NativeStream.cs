@@ -33,11 +33,6 @@ namespace Pelteno.Interop
         /// </summary>
         private const int STGM_READ = 0;
 
-        /// <summary>
-        /// LOCK_EXCLUSIVE
-        /// </summary>
-        private const int LOCK_EXCLUSIVE = 2;
-
         #endregion
 
         #region Members

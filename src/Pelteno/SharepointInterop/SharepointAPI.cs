@@ -651,7 +651,7 @@ namespace Pelteno.SharepointInterop
             string strContent = string.Format(URL_TO_WEB_URL_RPC_METHOD, strAbsolutePath);
             // ASCII is enough because the escaped path contains only ASCII characters. Any other
             // character would be replaced.
-            byte[] byteArray = (new System.Text.ASCIIEncoding()).GetBytes(strContent);
+            byte[] byteArray = Encoding.ASCII.GetBytes(strContent);
             request.ContentLength = byteArray.Length;
             // The body must be written and closed before GetResponse is called on this request.
             System.IO.Stream dataStream = request.GetRequestStream();
@@ -661,8 +661,7 @@ namespace Pelteno.SharepointInterop
         }
         private void GetUrlToWebUrlResponse(ref HttpWebRequest request, out string strSitePath, out string strDocPath)
         {
-            string strResponse;
-            strResponse = SendHttpRequestGetResponse(ref request);
+            string strResponse = SendHttpRequestGetResponse(ref request);
 
             string strHeader = WEB_URL_RESPONSE_HEADER;
             int nStartTokenIndex = strResponse.IndexOf(strHeader);
